@@ -188,6 +188,7 @@ namespace csHttpLib
         /// <returns>A boolean value if the operationis completed within timeout period</returns>
         public bool WaitForResponse(int timeout = 0)
         {
+            System.Threading.SpinWait.SpinUntil(() => _WaitForResponse, timeout == 0 ? TimeOut : timeout);
             return _WaitForResponse;
         }
         /// <summary>

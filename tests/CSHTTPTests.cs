@@ -141,5 +141,30 @@ namespace csHttpLib.Tests
             Assert.Throws<WebException>(() => http.Send());
             Assert.Equal((int)WebExceptionStatus.Timeout, http.ErrorCode);
         }
+
+        [Fact]
+        public void WaitForResponseWaitsForAnAsynchronousAnswer()
+        {
+            var http = new CSHTTP();
+            http.Open("GET", url + "slow?ms=300", true);
+            http.Send();
+            Assert.True(http.WaitForResponse());
+            Assert.Equal((200, "GET "), (http.Status, http.ResponseText));
+            http.Open("GET", url + "slow?ms=3000", true);
+            http.Send();
+            Assert.False(http.WaitForResponse(200));
+        }
+
+        [Fact]
+        public void AbortEndsAnAsynchronousRequest()
+        {
+            var http = new CSHTTP();
+            http.Open("GET", url + "slow?ms=3000", true);
+            http.Send();
+            http.Abort();
+            Assert.True(http.WaitForResponse());
+            Assert.True(http.isWebError);
+            Assert.Equal((int)WebExceptionStatus.RequestCanceled, http.ErrorCode);
+        }
     }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Rebex
@@ -60,6 +61,7 @@ namespace Rebex.Net
     {
         private readonly HttpWebRequest inner;
         private MemoryStream body;
+        private readonly CancellationTokenSource abort = new CancellationTokenSource();
 
         internal HttpRequest(Uri uri, HttpRequestSettings settings)
         {
@@ -98,7 +100,15 @@ namespace Rebex.Net
                         stream.Write(body.ToArray());
                     }
                 }
-                return new HttpResponse((HttpWebResponse)inner.GetResponse());
+                // .NET's request takes no notice of an Abort() that comes before it is sent, so Abort() ends this wait.
+                var answer = inner.GetResponseAsync();
+                Task.WaitAny(new Task[] { answer }, abort.Token);
+                return new HttpResponse((HttpWebResponse)answer.GetAwaiter().GetResult());
+            }
+            catch (OperationCanceledException)
+            {
+                inner.Abort();
+                throw new WebException("The request was aborted.", WebExceptionStatus.RequestCanceled);
             }
             catch (WebException ex) when (ex.Response is HttpWebResponse answer)
             {
@@ -113,7 +123,7 @@ namespace Rebex.Net
 
         public override void Abort()
         {
-            inner.Abort();
+            abort.Cancel();
         }
     }
 
