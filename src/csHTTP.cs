@@ -84,7 +84,7 @@ namespace csHttpLib
         }
 
 
-        public void SetCredentials(string UserName, string Password, byte Flags = 0) { }
+        public void SetCredentials(string UserName, string Password, byte Flags = 0) { request.Credentials = new NetworkCredential(UserName, Password); }
 
         public void Abort() {
             request.Abort();

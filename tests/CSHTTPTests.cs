@@ -166,5 +166,19 @@ namespace csHttpLib.Tests
             Assert.True(http.isWebError);
             Assert.Equal((int)WebExceptionStatus.RequestCanceled, http.ErrorCode);
         }
+
+        [Fact]
+        public void SetCredentialsAnswersALogin()
+        {
+            var http = new CSHTTP();
+            http.Open("GET", url + "login");
+            http.SetCredentials("user", "secret");
+            http.Send();
+            Assert.Equal((200, "GET "), (http.Status, http.ResponseText));
+            http.Open("GET", url + "login");
+            http.SetCredentials("user", "wrong");
+            http.Send();
+            Assert.Equal((401, "log in"), (http.Status, http.ResponseText));
+        }
     }
 }
