@@ -146,6 +146,7 @@ namespace csHttpLib
                 Status = (int)response.StatusCode;
                 this.StatusText = response.StatusDescription;
                 ResponseUri = response.ResponseUri.ToString();
+                _WaitForResponse = true;
             }
             catch (WebException webEx)
             {
@@ -160,12 +161,14 @@ namespace csHttpLib
                     var code = ((HttpResponse)webEx.Response).StatusCode;
                     Status = (int)code;
                     this.StatusText = ((HttpResponse)webEx.Response).StatusDescription;
+                    _WaitForResponse = true;
                 }
                 else
                 {
                     isWebError = true;
                     ErrorMessage = webEx.Message;
                     ErrorCode = (int)webEx.Status;
+                    _WaitForResponse = true;
                     throw;
                 }
             }
@@ -174,13 +177,14 @@ namespace csHttpLib
                 isError = true;
                 ErrorMessage = eEx.Message;
                 ErrorCode = eEx.HResult;
+                _WaitForResponse = true;
                 throw;
             }
         }
 
 
 
-        private bool _WaitForResponse = false;
+        private volatile bool _WaitForResponse = false;
         /// <summary>
         /// Blocks execution of next line while response is fulfilled
         /// </summary>

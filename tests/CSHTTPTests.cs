@@ -116,6 +116,7 @@ namespace csHttpLib.Tests
             http.SendVarBinary();
             Assert.Equal("0", contentLength);
             Assert.Equal(200, http.Status);
+            Assert.True(http.WaitForResponse(1000));
         }
 
         [Fact]
