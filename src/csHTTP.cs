@@ -6,7 +6,6 @@ using Rebex.Net;
 using System.Threading.Tasks;
 using System.IO;
 using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 
 namespace csHttpLib
 {
@@ -25,9 +24,9 @@ namespace csHttpLib
 
         public bool isWebError { get; protected set; } = false;
 
-        public int ErrorCode { get; protected set; } = (int)0;
+        public int ErrorCode { get; protected set; } = 0;
 
-        public int Status { get; protected set; } = (int)0;
+        public int Status { get; protected set; } = 0;
 
         public string ErrorMessage { get; protected set; } = "";
 
@@ -152,14 +151,11 @@ namespace csHttpLib
             {
                 if (webEx.Response != null)
                 {
-                    string responseText;
                     using (var reader = new StreamReader(webEx.Response.GetResponseStream()))
                     {
-                        responseText = reader.ReadToEnd();
+                        this.ResponseText = reader.ReadToEnd();
                     }
-                    this.ResponseText = responseText;
-                    var code = ((HttpResponse)webEx.Response).StatusCode;
-                    Status = (int)code;
+                    Status = (int)((HttpResponse)webEx.Response).StatusCode;
                     this.StatusText = ((HttpResponse)webEx.Response).StatusDescription;
                     _WaitForResponse = true;
                 }
@@ -249,8 +245,7 @@ namespace csHttpLib
                                 {
                                     this.ResponseText = sr.ReadToEnd();
                                 }
-                                var statusCode = ((HttpResponse)ee.Response).StatusCode;
-                                this.Status = (int)statusCode;
+                                this.Status = (int)((HttpResponse)ee.Response).StatusCode;
                                 this.StatusText = ((HttpResponse)ee.Response).StatusDescription;
                                 _WaitForResponse = true;
                             }
@@ -294,14 +289,11 @@ namespace csHttpLib
             {
                 if (webEx.Response != null)
                 {
-                    string responseText;
                     using (var reader = new StreamReader(webEx.Response.GetResponseStream()))
                     {
-                        responseText = reader.ReadToEnd();
+                        this.ResponseText = reader.ReadToEnd();
                     }
-                    this.ResponseText = responseText;
-                    var code = ((HttpResponse)webEx.Response).StatusCode;
-                    Status = (int)code;
+                    Status = (int)((HttpResponse)webEx.Response).StatusCode;
                     this.StatusText = ((HttpResponse)webEx.Response).StatusDescription;
                     _WaitForResponse = true;
                 }
