@@ -107,7 +107,7 @@ namespace csHttpLib
         }
 
         /// <summary>
-        /// Gets all headers associated  with the object
+        /// Gets all headers associated with the object
         /// </summary>
         /// <returns>A string variable containing all headers</returns>
         public string GetAllResponseHeaders()
@@ -184,8 +184,8 @@ namespace csHttpLib
         /// <summary>
         /// Blocks execution of next line while response is fulfilled
         /// </summary>
-        /// <param name="timeout">Optional timeout parameter, defaults tp maximum allowed timeout</param>
-        /// <returns>A boolean value if the operationis completed within timeout period</returns>
+        /// <param name="timeout">Optional timeout parameter, defaults to maximum allowed timeout</param>
+        /// <returns>A boolean value if the operation is completed within timeout period</returns>
         public bool WaitForResponse(int timeout = 0)
         {
             System.Threading.SpinWait.SpinUntil(() => _WaitForResponse, timeout == 0 ? TimeOut : timeout);
